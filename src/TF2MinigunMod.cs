@@ -7,7 +7,7 @@ namespace ZenviLor.TF2MinigunMod
 {
     #region plugin
 
-    [BepInPlugin("com.zenvilor.repo.tf2minigunmod", "TF2 Minigun Mod", "1.1.0")] // 1.1.0
+    [BepInPlugin("com.zenvilor.repo.tf2minigunmod", "TF2 Minigun Mod", "1.1.0")]
     public class TF2MinigunPlugin : BaseUnityPlugin
     {
         private readonly Harmony harmony = new("com.zenvilor.repo.tf2minigunmod");

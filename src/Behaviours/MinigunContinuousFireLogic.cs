@@ -5,7 +5,7 @@ namespace ZenviLor.TF2MinigunMod.Behaviours
 {
     /// <summary>
     /// Logic for the Minigun. Behaves as a continuously firing gun:
-    /// hold  ->  windup  ->  spin  ->  shoot continiously
+    /// hold  ->  windup  ->  spin  ->  shoot continuously
     /// release  ->  windDown  ->  idle
     /// </summary>
     [RequireComponent(typeof(PhotonView))]
@@ -183,7 +183,7 @@ namespace ZenviLor.TF2MinigunMod.Behaviours
 
         private void Update()
         {
-            // 1) Trigger input (client side) + hold-state sync via RPC
+            // Trigger input (client side) + hold-state sync via RPC
             bool down = false;
             // Only the local holder reads the key, and only while input is not disabled; everyone
             // else keeps down false.
@@ -373,7 +373,7 @@ namespace ZenviLor.TF2MinigunMod.Behaviours
                     spinLoopOn = true;
                     shootLoopOn = false;
                     // The timer is zeroed so the first empty click plays on the next frame.
-                    shotTimer = 0f; // click timer starts at 0 so the first click plays right away
+                    shotTimer = 0f;
                     break;
 
                 case MinigunState.WindingDown:
