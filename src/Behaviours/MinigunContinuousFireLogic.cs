@@ -240,8 +240,7 @@ namespace ZenviLor.TF2MinigunMod.Behaviours
                     else if (shotTimer <= 0f && SemiFunc.IsMasterClientOrSingleplayer())
                     {
                         // Authority phase: only the master client (or singleplayer) shoots.
-                        bool shot = itemGun.Shoot();
-                        if (shot)
+                        if (itemGun.Shoot())
                         {
                             // The floor of 0.02 s caps the rate at 50 shots per second even if
                             // shootCooldown is zero or negative; on a failed shot the timer stays
